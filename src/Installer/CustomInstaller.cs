@@ -89,12 +89,12 @@ namespace InstallerDLL
             
 
             string strFilePath = this.Context.Parameters["assemblypath"];
-            string strDir = strFilePath.Substring(0,strFilePath.LastIndexOf("\\"));
+            string strDir = Path.GetDirectoryName(strFilePath);
 
-            string strPath = strDir + "\\Remote Touch Server.exe";
+            string strPath = Path.Combine(strDir, "Remote Touch Server.exe");
             Process.Start(strPath);
 
-            string strBat = strDir + "\\FINDLOCALIP.bat";
+            string strBat = Path.Combine(strDir, "FINDLOCALIP.bat");
             Process.Start(strBat);
         }
 
@@ -110,7 +110,7 @@ namespace InstallerDLL
 
             // kill Remote Touch server
             string appName = "Remote Touch Server.exe";
-            string taskKillPath = Environment.SystemDirectory + @"\taskkill.exe";
+            string taskKillPath = Path.Combine(Environment.SystemDirectory, "taskkill.exe");
             if (File.Exists(taskKillPath)) {
                 Process.Start(taskKillPath, " /f /im \"" + appName + "\"");
             }
